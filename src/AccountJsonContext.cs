@@ -1,0 +1,7 @@
+using System.Text.Json.Serialization;
+
+namespace TaldaTo
+{
+    [JsonSerializable(typeof(TaldaTo))]
+    internal sealed partial class AccountJsonContext : JsonSerializerContext;
+}
