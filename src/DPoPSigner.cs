@@ -327,3 +327,7 @@ public sealed class DPoPPayload
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? AccessTokenHash { get; init; }
 }
+
+[JsonSerializable(typeof(DPoPHeader))]
+[JsonSerializable(typeof(DPoPPayload))]
+internal sealed partial class DPoPJsonContext : JsonSerializerContext;

@@ -15,6 +15,9 @@ using TaldaTo.Internal;
 
 namespace TaldaTo;
 
+[System.Text.Json.Serialization.JsonSerializable(typeof(EntitlementCache.CachePayload))]
+internal sealed partial class EntitlementCacheJsonContext : System.Text.Json.Serialization.JsonSerializerContext;
+
 /// <summary>
 /// Raised when <see cref="EntitlementCache"/> serves entitlements older than its
 /// <see cref="EntitlementCache.FreshWindow"/>. Lets a client surface "showing offline
@@ -200,7 +203,7 @@ public sealed class EntitlementCache
         byte[] unsignedJson = JsonSerializer.SerializeToUtf8Bytes(value: unsignedPayload);
         byte[] mac = HMACSHA256.HashData(key: hmacKey, source: unsignedJson);
         // This text is what the stored sig holds and what GetCachedAsync compares as ASCII bytes.
-        return PKCE.Base64UrlEncode(data: mac);
+        return PKCE.Base64UrlEncode(bytes: mac);
     }
     /// <summary>
     /// Raises OfflineEntitlementServed tagged with this cache's slug; nothing happens when no

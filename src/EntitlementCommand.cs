@@ -3,16 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace TaldaTo;
 
-public sealed class TaldaTo
-{
-    public string Id { get; init; } = "";
-    public string? GithubEmail { get; init; }
-    public bool EmailVerified { get; init; }
-
-    [JsonPropertyName("created_at")]
-    public DateTimeOffset CreatedAt { get; init; }
-}
-
 public sealed class EntitlementSnapshot
 {
     public bool Active { get; init; }
@@ -20,37 +10,6 @@ public sealed class EntitlementSnapshot
 
     [JsonPropertyName("updated_at")]
     public DateTimeOffset? UpdatedAt { get; init; }
-}
-
-public sealed class AccountEntitlements
-{
-    public IDictionary<string, AppEntitlement?> Entitlements { get; init; } =
-        new Dictionary<string, AppEntitlement?>();
-}
-
-public sealed class AppEntitlement
-{
-    public bool Active { get; init; }
-    public string? Plan { get; init; }
-
-    [JsonPropertyName("updated_at")]
-    public string? UpdatedAt { get; init; }
-}
-
-public sealed class CheckoutSessionResponse
-{
-    [JsonPropertyName("session_id")]
-    public string SessionId { get; init; } = "";
-
-    public string Url { get; init; } = "";
-
-    [JsonPropertyName("expires_at")]
-    public DateTimeOffset ExpiresAt { get; init; }
-}
-
-public sealed class SubscriptionPortalResponse
-{
-    public string Url { get; init; } = "";
 }
 
 /// <summary>A single server-side entitlement record — a resource the signed-in account is allowed to access.</summary>
@@ -67,4 +26,17 @@ public sealed class Entitlement
 
     [JsonPropertyName("updated_at")]
     public DateTimeOffset UpdatedAt { get; init; }
+
+    [JsonPropertyName("lookup_key")]
+    public string LookupKey { get; init; } = "";
+
+    [JsonPropertyName("expires_at")]
+    public DateTimeOffset? ExpiresAt { get; init; }
+
+    [JsonPropertyName("store")]
+    public string? Store { get; init; }
+
+    /// <summary>True while <see cref="ExpiresAt"/> is unset or still in the future.</summary>
+    [JsonIgnore]
+    public bool Active => ExpiresAt is null || ExpiresAt > DateTimeOffset.UtcNow;
 }

@@ -4,6 +4,7 @@
  * for callers to inspect after catching.
  */
 using System.Buffers;
+using System.Net.Http.Json;
 using System.Text.Json;
 using TaldaTo.Internal;
 
@@ -59,5 +60,26 @@ public sealed class LanvabexApiException : Exception
     {
         StatusCode = statusCode;
         ServerError = serverError;
+    }
+
+    /// <summary>
+    /// Builds the exception from an error reply: its status code and, when the body is an
+    /// <see cref="ErrorBody"/>, the server's error code and message.
+    /// </summary>
+    internal static async Task<LanvabexApiException> FromResponse(HttpResponseMessage response)
+    {
+        ArgumentNullException.ThrowIfNull(response);
+        ErrorBody? body = null;
+        try
+        {
+            body = await response.Content.ReadFromJsonAsync(AuthClientJsonContext.Default.ErrorBody).ConfigureAwait(false);
+        }
+        catch (JsonException)
+        {
+            // Not an error body (an empty reply or a page): only the status code is known.
+        }
+
+        var status = (int)response.StatusCode;
+        return new LanvabexApiException(status, body?.Error, body?.Message ?? $"The service answered {status} {response.ReasonPhrase}.");
     }
 }

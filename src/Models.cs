@@ -168,3 +168,19 @@ public sealed record AccountEntitlements
     [JsonPropertyName("cache_ttl_seconds")]
     public int? CacheTtlSeconds { get; init; }
 }
+
+/// <summary>Lanvabex subscription status: when it ends and the store it was bought through.</summary>
+public sealed record SubscriptionStatus
+{
+    [JsonPropertyName("expires_at")]
+    public DateTimeOffset? ExpiresAt { get; init; }
+
+    [JsonPropertyName("platform")]
+    public string? Platform { get; init; }
+}
+
+/// <summary>An account's manual entitlement override.</summary>
+public sealed record EntitlementOverride;
+
+/// <summary>An account's trial for an app.</summary>
+public sealed record TrialStatus;

@@ -231,10 +231,10 @@ public sealed class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable
 
             CurrentState = State.SignedIn;
             // Example: a BAS response with one active entitlement gives EntitlementFreshValid, and
-            // an empty list gives EntitlementFreshInvalid.
+            // an empty list gives EntitlementNone.
             ActivationState = bas.ActiveEntitlements.Count > 0
                 ? ActivationState.EntitlementFreshValid
-                : ActivationState.EntitlementFreshInvalid;
+                : ActivationState.EntitlementNone;
 
             return resolvedAccount;
         }
@@ -264,7 +264,7 @@ public sealed class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable
             if (basBytes is null)
             {
                 ActivationState = stateMachine.Next(ActivationState.Idle, ActivationEvent.AppLaunchedNoSession,
-                    new ActivationContext(HasBas: false, HasFreshEntitlementsCache: false));
+                    new ActivationContext(BasPresent: false, EntitlementCachePresent: false));
                 CurrentState = State.SignedOut;
                 return null;
             }
@@ -273,7 +273,7 @@ public sealed class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable
             // token.
             cachedBas = Encoding.UTF8.GetString(basBytes);
             ActivationState = stateMachine.Next(ActivationState.Idle, ActivationEvent.AppLaunched,
-                new ActivationContext(HasBas: true, HasFreshEntitlementsCache: false));
+                new ActivationContext(BasPresent: true, EntitlementCachePresent: false));
 
             // Step 2: whoami to check if BAS is still valid
             try
@@ -380,7 +380,7 @@ public sealed class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable
             await entitlementCache.UpdateAsync(active, dpopSigner.JktThumbprint, ct).ConfigureAwait(false);
             ActivationState = active.Count > 0
                 ? ActivationState.EntitlementFreshValid
-                : ActivationState.EntitlementFreshInvalid;
+                : ActivationState.EntitlementNone;
             return active;
         }
         catch (LanvabexApiException)

@@ -17,3 +17,14 @@ internal sealed record RefreshRequest(
 internal sealed record ErrorBody(
     [property: JsonPropertyName("error")] string Error,
     [property: JsonPropertyName("message")] string Message);
+
+internal sealed record ExchangeResponse(
+    string AccessToken,
+    DateTimeOffset ExpiresAt,
+    TaldaTo Account,
+    IReadOnlyList<Entitlement> Entitlements);
+
+internal sealed record RefreshResponse(
+    string AccessToken,
+    string? RefreshToken,
+    DateTimeOffset ExpiresAt);

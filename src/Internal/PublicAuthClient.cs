@@ -46,20 +46,20 @@ internal sealed class PublicAuthClient
 
         if (!response.IsSuccessStatusCode)
         {
-            throw await LanvabexException.FromResponse(response).ConfigureAwait(false);
+            throw await LanvabexApiException.FromResponse(response).ConfigureAwait(false);
         }
 
         var bas = await response.Content.ReadFromJsonAsync(
                 AuthClientJsonContext.Default.BasResponse,
                 ct)
             .ConfigureAwait(false)
-            ?? throw new LanvabexException("INVALID_RESPONSE", "Token endpoint returned null");
+            ?? throw new LanvabexApiException((int)response.StatusCode, "INVALID_RESPONSE", "Token endpoint returned null");
 
         return new ExchangeResponse(
-            bas.AccessToken,
+            bas.Token,
             bas.ExpiresAt,
-            bas.Account,
-            bas.Entitlements ?? Array.Empty<EntitlementSnapshot>());
+            new TaldaTo { TaldaToId = bas.TaldaToId, Email = bas.Email },
+            bas.ActiveEntitlements);
     }
 
     internal async Task<RefreshResponse> RefreshAsync(
@@ -81,20 +81,20 @@ internal sealed class PublicAuthClient
 
         if (!response.IsSuccessStatusCode)
         {
-            throw await LanvabexException.FromResponse(response).ConfigureAwait(false);
+            throw await LanvabexApiException.FromResponse(response).ConfigureAwait(false);
         }
 
         // Refresh rotates the refresh_token (the response carries a fresh one;
         // the previous refresh_token is revoked server-side and will be rejected
         // on next use).
         var token = await response.Content.ReadFromJsonAsync(
-                AuthClientJsonContext.Default.AppDataTokenResponse,
+                AuthClientJsonContext.Default.BasResponse,
                 ct)
             .ConfigureAwait(false)
-            ?? throw new LanvabexException("INVALID_RESPONSE", "Token endpoint returned null");
+            ?? throw new LanvabexApiException((int)response.StatusCode, "INVALID_RESPONSE", "Token endpoint returned null");
 
         return new RefreshResponse(
-            token.AccessToken,
+            token.Token,
             token.RefreshToken,
             token.ExpiresAt);
     }
@@ -126,14 +126,14 @@ internal sealed class PublicAuthClient
 
         if (!response.IsSuccessStatusCode)
         {
-            throw await LanvabexException.FromResponse(response).ConfigureAwait(false);
+            throw await LanvabexApiException.FromResponse(response).ConfigureAwait(false);
         }
 
         return await response.Content.ReadFromJsonAsync(
                 AuthClientJsonContext.Default.CreateCodeResponse,
                 ct)
             .ConfigureAwait(false)
-            ?? throw new LanvabexException("INVALID_RESPONSE", "create-code returned null");
+            ?? throw new LanvabexApiException((int)response.StatusCode, "INVALID_RESPONSE", "create-code returned null");
     }
 
     private string BuildAuthUrl(string path)

@@ -10,19 +10,6 @@ internal sealed record SubscriptionPortalRequest(
 internal sealed record AppDataTokenRequest(
     [property: JsonPropertyName("app_slug")] string AppSlug);
 
-/// <summary>Body for <c>POST /api/v1/sdk/auth/code</c> (native sign-in handoff).</summary>
-internal sealed record CreateCodeRequest(
-    [property: JsonPropertyName("app_slug")] string AppSlug,
-    [property: JsonPropertyName("platform")] string Platform,
-    [property: JsonPropertyName("code_challenge")] string CodeChallenge,
-    [property: JsonPropertyName("code_challenge_method")] string CodeChallengeMethod);
-
-/// <summary>What <c>POST /api/v1/sdk/auth/code</c> returns.</summary>
-internal sealed record CreateCodeResponse(
-    [property: JsonPropertyName("ok")] bool Ok,
-    [property: JsonPropertyName("code")] string Code,
-    [property: JsonPropertyName("expires_at")] DateTimeOffset ExpiresAt);
-
 /// <summary>What <c>POST /api/v1/sdk/data-token</c> returns.</summary>
 internal sealed record AppDataTokenResponse(
     [property: JsonPropertyName("app_data_token")] string? AppDataToken,
@@ -32,8 +19,3 @@ internal sealed record AppDataTokenResponse(
     /// <summary>The token, regardless of which key TaldaTo returns it under.</summary>
     public string? Token => AppDataToken ?? CustomToken;
 }
-
-/// <summary>Standard error body.</summary>
-internal sealed record ErrorBody(
-    [property: JsonPropertyName("error")] string Error,
-    [property: JsonPropertyName("message")] string Message);
