@@ -36,7 +36,7 @@ internal sealed class PublicAuthClient
         var request = new ExchangeRequest(appSlug, code, codeVerifier, clientVersion);
         var url = BuildAuthUrl("token");
 
-        var message = new HttpRequestMessage(HttpMethod.Post, url)
+        using var message = new HttpRequestMessage(HttpMethod.Post, url)
         {
             Content = JsonContent.Create(request, AuthClientJsonContext.Default.ExchangeRequest),
         };
@@ -71,7 +71,7 @@ internal sealed class PublicAuthClient
         var request = new RefreshRequest(appSlug, refreshToken, clientVersion);
         var url = BuildAuthUrl("refresh");
 
-        var message = new HttpRequestMessage(HttpMethod.Post, url)
+        using var message = new HttpRequestMessage(HttpMethod.Post, url)
         {
             Content = JsonContent.Create(request, AuthClientJsonContext.Default.RefreshRequest),
         };
