@@ -74,9 +74,9 @@ public sealed class DPoPSigner : IDisposable
         // generating a fresh key.
         if (existing is { Length: > 0 })
         {
+            var k = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             try
             {
-                var k = ECDsa.Create(ECCurve.NamedCurves.nistP256);
                 // Importing replaces the freshly generated parameters with the stored key; the
                 // count of bytes read is discarded.
                 k.ImportPkcs8PrivateKey(existing, out _);
@@ -85,6 +85,7 @@ public sealed class DPoPSigner : IDisposable
             catch (CryptographicException)
             {
                 // Wrong format, wrong curve, or corrupted bytes — discard and start over.
+                k.Dispose();
                 await storage.RemoveSecretAsync(PersistentKeyStorageKey, ct).ConfigureAwait(false);
             }
         }
@@ -260,7 +261,7 @@ public sealed class DPoPSigner : IDisposable
 
         // TrimEnd removes every trailing slash, so a path with and without a final slash gives the
         // same htu, and a bare host loses its root slash.
-        return builder.Uri.ToString().TrimEnd('/');
+        return builder.Uri.AbsoluteUri.TrimEnd('/');
     }
 
     public void Dispose() => key.Dispose();
