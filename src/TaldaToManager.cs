@@ -286,12 +286,13 @@ public sealed class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable
                 CurrentState = State.SignedIn;
 
                 // Serve cached entitlements immediately
-                _ = TryServeCachedEntitlementsAsync(ct);
+                await TryServeCachedEntitlementsAsync(ct).ConfigureAwait(false);
                 // Background refresh
                 _ = RefreshEntitlementsInBackgroundAsync();
-                // The two helpers above are started without being awaited, so this returns before
-                // either finishes. Both catch their own exceptions, and the background refresh
-                // passes no cancellation token.
+                // The cached entitlements are served before this returns; the refresh is started
+                // without being awaited and waits for the session lock, so it runs after this
+                // returns. Both catch their own exceptions, and the background refresh passes no
+                // cancellation token.
                 return Account;
             }
             catch (LanvabexApiException ex) when (ex.StatusCode == 401)
@@ -577,8 +578,17 @@ public sealed class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable
         try
         {
             // forceRefresh skips the cached pass and goes to the server. Failures, including
-            // rethrows from the fallback, are swallowed.
-            await GetEntitlementsAsync(forceRefresh: true).ConfigureAwait(false);
+            // rethrows from the fallback, are swallowed. The session lock keeps a sign-out from
+            // running while the refresh is out, so its answer never outlives the session.
+            await sessionLock.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await GetEntitlementsAsync(forceRefresh: true).ConfigureAwait(false);
+            }
+            finally
+            {
+                sessionLock.Release();
+            }
         }
         catch
         {
