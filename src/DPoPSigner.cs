@@ -142,8 +142,7 @@ public sealed class DPoPSigner : IDisposable
 
         // RFC 9449: jti must be unique-per-proof so the server can detect replays.
         // Base64url-encoding 16 random bytes (128 bits) is plenty.
-        var jti = Internal.PKCE.Base64UrlEncode(
-            System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+        var jti = PKCE.Base64UrlEncode(RandomNumberGenerator.GetBytes(16));
 
         // Whole seconds since the Unix epoch, which is the unit iat uses.
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -172,7 +171,7 @@ public sealed class DPoPSigner : IDisposable
         // IEEE P1363 format yields the fixed-width r followed by s, as JWS ES256 requires, rather
         // than the DER encoding that SignData produces by default.
         var signature = key.SignData(
-            System.Text.Encoding.ASCII.GetBytes(signingInput),
+            Encoding.ASCII.GetBytes(signingInput),
             HashAlgorithmName.SHA256,
             DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         var signatureB64 = PKCE.Base64UrlEncode(signature);
@@ -208,7 +207,7 @@ public sealed class DPoPSigner : IDisposable
     /// <summary>
     /// RFC 7638 JWK Thumbprint: SHA-256 over the JWK's <em>required</em> members in lexicographic
     /// order, encoded as a JSON object with no whitespace. For EC keys the required set is
-    /// <c>{ "crv", "kty", "x", "y" }</c>. Net's <see cref="System.Security.Cryptography.SHA256.HashData(byte[])"/>
+    /// <c>{ "crv", "kty", "x", "y" }</c>. Net's <see cref="SHA256.HashData(byte[])"/>
     /// covers the digest; the rest is hand-rolled JSON to avoid serializer-ordering surprises.
     /// </summary>
     private string ComputeJkt()

@@ -6,7 +6,6 @@
  * entries that fail to parse or verify. Staleness compares the stored time with a 72-hour window,
  * and the offline event is raised only through EmitOfflineServed.
  */
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -15,8 +14,8 @@ using TaldaTo.Internal;
 
 namespace TaldaTo;
 
-[System.Text.Json.Serialization.JsonSerializable(typeof(EntitlementCache.CachePayload))]
-internal sealed partial class EntitlementCacheJsonContext : System.Text.Json.Serialization.JsonSerializerContext;
+[JsonSerializable(typeof(EntitlementCache.CachePayload))]
+internal sealed partial class EntitlementCacheJsonContext : JsonSerializerContext;
 
 /// <summary>
 /// Raised when <see cref="EntitlementCache"/> serves entitlements older than its

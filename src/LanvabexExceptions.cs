@@ -3,7 +3,6 @@
  * build or an error reply; each exception keeps its constructor arguments in get-only properties
  * for callers to inspect after catching.
  */
-using System.Buffers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using TaldaTo.Internal;

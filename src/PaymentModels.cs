@@ -3,10 +3,7 @@
  * replies, plus a plan description built on the client side. The JsonPropertyName attributes map
  * the reply's snake_case fields onto these properties.
  */
-using System.Net.Http.Json;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-#pragma warning disable S112
 
 namespace TaldaTo
 {

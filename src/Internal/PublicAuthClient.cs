@@ -1,7 +1,5 @@
-using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace TaldaTo.Internal;
 
@@ -119,7 +117,7 @@ internal sealed class PublicAuthClient
         {
             Content = JsonContent.Create(request, AuthClientJsonContext.Default.CreateCodeRequest),
         };
-        message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiKey);
+        message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
 
         using var response = await _http.SendAsync(message, HttpCompletionOption.ResponseContentRead, ct)
             .ConfigureAwait(false);
