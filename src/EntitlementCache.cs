@@ -57,11 +57,11 @@ public sealed class EntitlementCache
     /// An entry cached at 10:00 is still fresh exactly 72 hours later, because the staleness check
     /// uses strictly greater; one tick past that it is stale.
     /// </summary>
-    public static readonly TimeSpan FreshWindow = TimeSpan.FromHours(hours: 72);
+    public static readonly TimeSpan FreshWindow = TimeSpan.FromHours(72);
     public EntitlementCache(ILanvabexStorage storage, string appSlug, TimeProvider? clock = null)
     {
-        ArgumentNullException.ThrowIfNull(argument: storage);
-        ArgumentException.ThrowIfNullOrEmpty(argument: appSlug);
+        ArgumentNullException.ThrowIfNull(storage);
+        ArgumentException.ThrowIfNullOrEmpty(appSlug);
         this.storage = storage;
         this.appSlug = appSlug;
         // Without a clock argument the system clock is used; passing a TimeProvider lets tests
@@ -77,8 +77,7 @@ public sealed class EntitlementCache
     public async Task<CachedEntitlements?> GetCachedAsync(string? expectedJkt = null,
         CancellationToken ct = default)
     {
-        byte[]? cacheBytes = await this.storage.GetSecretAsync(key: CacheKey, ct: ct).ConfigureAwait(
-            continueOnCapturedContext: false);
+        byte[]? cacheBytes = await this.storage.GetSecretAsync(CacheKey, ct).ConfigureAwait(false);
         if (cacheBytes is null)
         {
             return null;
@@ -86,13 +85,11 @@ public sealed class EntitlementCache
         CachePayload? payload;
         try
         {
-            payload = JsonSerializer.Deserialize(utf8Json: cacheBytes,
-                jsonTypeInfo: EntitlementCacheJsonContext.Default.CachePayload);
+            payload = JsonSerializer.Deserialize(cacheBytes, EntitlementCacheJsonContext.Default.CachePayload);
         }
         catch (JsonException)
         {
-            await this.storage.RemoveSecretAsync(key: CacheKey, ct: ct).ConfigureAwait(
-                continueOnCapturedContext: false);
+            await this.storage.RemoveSecretAsync(CacheKey, ct).ConfigureAwait(false);
             return null;
         }
         // A stored JSON literal null deserializes to null and reads as a miss without being
@@ -103,35 +100,32 @@ public sealed class EntitlementCache
         }
         // This call may create and store a new key. If the old key was lost or had the wrong
         // length, every existing entry then fails verification and is removed below.
-        byte[] hmacKey = await this.GetOrCreateHmacKeyAsync(ct: ct).ConfigureAwait(
-            continueOnCapturedContext: false);
-        string expectedSig = ComputeSignature(payload: payload, hmacKey: hmacKey);
+        byte[] hmacKey = await this.GetOrCreateHmacKeyAsync(ct).ConfigureAwait(false);
+        string expectedSig = ComputeSignature(payload, hmacKey);
         // FixedTimeEquals takes time that does not depend on where the bytes differ, and it
         // returns false when the lengths differ.
-        if (!CryptographicOperations.FixedTimeEquals(left: Encoding.ASCII.GetBytes(
-                s: payload.Signature), right: Encoding.ASCII.GetBytes(s: expectedSig)))
+        if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(payload.Signature),
+                Encoding.ASCII.GetBytes(expectedSig)))
         {
-            await this.storage.RemoveSecretAsync(key: CacheKey, ct: ct).ConfigureAwait(
-                continueOnCapturedContext: false);
+            await this.storage.RemoveSecretAsync(CacheKey, ct).ConfigureAwait(false);
             return null;
         }
-        if (!string.Equals(a: payload.AppSlug, b: this.appSlug, comparisonType: StringComparison.Ordinal))
+        if (!string.Equals(payload.AppSlug, this.appSlug, StringComparison.Ordinal))
         {
             return null;
         }
         if (expectedJkt is not null &&
-            !string.Equals(a: payload.DpopJktThumbprint, b: expectedJkt,
-                comparisonType: StringComparison.Ordinal))
+            !string.Equals(payload.DpopJktThumbprint, expectedJkt, StringComparison.Ordinal))
         {
             return null;
         }
-        return new CachedEntitlements(Entitlements: payload.Entitlements, CachedAt: payload.CachedAt,
-            DpopJktThumbprint: payload.DpopJktThumbprint, Signature: payload.Signature);
+        return new CachedEntitlements(payload.Entitlements, payload.CachedAt, payload.DpopJktThumbprint,
+            payload.Signature);
     }
     public async Task UpdateAsync(IReadOnlyList<Entitlement> entitlements, string? dpopJkt = null,
         CancellationToken ct = default)
     {
-        ArgumentNullException.ThrowIfNull(argument: entitlements);
+        ArgumentNullException.ThrowIfNull(entitlements);
         DateTimeOffset now = this.clock.GetUtcNow();
         // Signature starts empty because ComputeSignature never reads it; the real value is set
         // afterwards on a copy made with `with`.
@@ -140,29 +134,25 @@ public sealed class EntitlementCache
             AppSlug = this.appSlug, Entitlements = entitlements, CachedAt = now, DpopJktThumbprint = dpopJkt,
             Signature = string.Empty
         };
-        byte[] hmacKey = await this.GetOrCreateHmacKeyAsync(ct: ct).ConfigureAwait(
-            continueOnCapturedContext: false);
-        string signature = ComputeSignature(payload: payload, hmacKey: hmacKey);
+        byte[] hmacKey = await this.GetOrCreateHmacKeyAsync(ct).ConfigureAwait(false);
+        string signature = ComputeSignature(payload, hmacKey);
         payload = payload with
         {
             Signature = signature
         };
-        byte[] cacheBytes = JsonSerializer.SerializeToUtf8Bytes(value: payload,
-            jsonTypeInfo: EntitlementCacheJsonContext.Default.CachePayload);
-        await this.storage.SetSecretAsync(key: CacheKey, value: cacheBytes, ct: ct).ConfigureAwait(
-            continueOnCapturedContext: false);
+        byte[] cacheBytes = JsonSerializer.SerializeToUtf8Bytes(payload, EntitlementCacheJsonContext.Default.CachePayload);
+        await this.storage.SetSecretAsync(CacheKey, cacheBytes, ct).ConfigureAwait(false);
     }
     /// <summary>
     /// Removes only the entry; the HMAC key stays, so later updates keep using it.
     /// </summary>
     public Task InvalidateAsync(CancellationToken ct = default)
     {
-        return this.storage.RemoveSecretAsync(key: CacheKey, ct: ct);
+        return this.storage.RemoveSecretAsync(CacheKey, ct);
     }
     public async Task<bool> IsStaleAsync(CancellationToken ct = default)
     {
-        CachedEntitlements? cached = await this.GetCachedAsync(expectedJkt: null, ct: ct).ConfigureAwait(
-            continueOnCapturedContext: false);
+        CachedEntitlements? cached = await this.GetCachedAsync(null, ct).ConfigureAwait(false);
         // A missing or rejected entry counts as stale. No thumbprint is checked here, so an entry
         // bound to any key can count as fresh.
         return cached == null || this.clock.GetUtcNow() - cached.CachedAt > FreshWindow;
@@ -177,17 +167,15 @@ public sealed class EntitlementCache
     }
     private async Task<byte[]> GetOrCreateHmacKeyAsync(CancellationToken ct)
     {
-        byte[]? existing = await this.storage.GetSecretAsync(key: HmacKey, ct: ct).ConfigureAwait(
-            continueOnCapturedContext: false);
+        byte[]? existing = await this.storage.GetSecretAsync(HmacKey, ct).ConfigureAwait(false);
         // A stored key of any length other than 32 bytes is replaced, and the replacement makes
         // every previously signed entry fail verification.
         if (existing is not null && existing.Length == 32)
         {
             return existing;
         }
-        byte[] fresh = RandomNumberGenerator.GetBytes(count: 32);
-        await this.storage.SetSecretAsync(key: HmacKey, value: fresh, ct: ct).ConfigureAwait(
-            continueOnCapturedContext: false);
+        byte[] fresh = RandomNumberGenerator.GetBytes(32);
+        await this.storage.SetSecretAsync(HmacKey, fresh, ct).ConfigureAwait(false);
         return fresh;
     }
     private static string ComputeSignature(CachePayload payload, byte[] hmacKey)
@@ -199,10 +187,10 @@ public sealed class EntitlementCache
         {
             payload.AppSlug, payload.CachedAt, payload.DpopJktThumbprint, payload.Entitlements
         };
-        byte[] unsignedJson = JsonSerializer.SerializeToUtf8Bytes(value: unsignedPayload);
-        byte[] mac = HMACSHA256.HashData(key: hmacKey, source: unsignedJson);
+        byte[] unsignedJson = JsonSerializer.SerializeToUtf8Bytes(unsignedPayload);
+        byte[] mac = HMACSHA256.HashData(hmacKey, unsignedJson);
         // This text is what the stored sig holds and what GetCachedAsync compares as ASCII bytes.
-        return PKCE.Base64UrlEncode(bytes: mac);
+        return PKCE.Base64UrlEncode(mac);
     }
     /// <summary>
     /// Raises OfflineEntitlementServed tagged with this cache's slug; nothing happens when no
@@ -210,8 +198,7 @@ public sealed class EntitlementCache
     /// </summary>
     internal void EmitOfflineServed(CachedEntitlements served)
     {
-        this.OfflineEntitlementServed?.Invoke(sender: this,
-            e: new OfflineEntitlementEventArgs(served: served, appSlug: this.appSlug));
+        this.OfflineEntitlementServed?.Invoke(this, new OfflineEntitlementEventArgs(served, this.appSlug));
     }
     /// <summary>
     /// Shape of the stored JSON; the attribute names are what is on disk, so changing them makes
@@ -219,15 +206,15 @@ public sealed class EntitlementCache
     /// </summary>
     internal sealed record CachePayload
     {
-        [JsonPropertyName(name: "app_slug")]
+        [JsonPropertyName("app_slug")]
         public required string AppSlug { get; init; }
-        [JsonPropertyName(name: "entitlements")]
+        [JsonPropertyName("entitlements")]
         public required IReadOnlyList<Entitlement> Entitlements { get; init; }
-        [JsonPropertyName(name: "cached_at")]
+        [JsonPropertyName("cached_at")]
         public required DateTimeOffset CachedAt { get; init; }
-        [JsonPropertyName(name: "dpop_jkt")]
+        [JsonPropertyName("dpop_jkt")]
         public string? DpopJktThumbprint { get; init; }
-        [JsonPropertyName(name: "sig")]
+        [JsonPropertyName("sig")]
         public required string Signature { get; init; }
     }
     /// <summary>
