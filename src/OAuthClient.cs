@@ -118,8 +118,7 @@ public sealed class OAuthClient
 
         // Only the port of this configured URI is used; the listener picks its own random path, so
         // listener.RedirectUri, not this value, goes into the URL and the result.
-        var loopback = config.RedirectUri;
-        var listener = LoopbackListener.Start(loopback);
+        var listener = LoopbackListener.Start(config.RedirectUri);
 
         // The finally block closes the listener on every exit, including a launcher failure, a
         // timeout, cancellation and each validation throw below.

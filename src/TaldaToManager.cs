@@ -17,7 +17,7 @@ namespace TaldaTo;
 /// <summary>
 /// Central facade for the entire TaldaTo flow.
 ///
-/// Phase 1 surface:
+/// Public surface:
 /// <list type="bullet">
 ///   <item><description><see cref="SignInAsync"/> / <see cref="RestoreAsync"/> / <see cref="SignOutAsync"/> — session lifecycle.</description></item>
 ///   <item><description><see cref="GetEntitlementsAsync"/> / <see cref="HasEntitlementAsync"/> — entitlements with cache.</description></item>
@@ -362,16 +362,16 @@ public sealed class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable
 
         try
         {
-            var freshness = await authClient.GetEntitlementsAsync(cachedBas, ct).ConfigureAwait(false);
+            var accountEntitlements = await authClient.GetEntitlementsAsync(cachedBas, ct).ConfigureAwait(false);
 
             // Map each active lookup key to a local Entitlement carrying the
             // subscription's expiry and store.
-            var active = freshness.ActiveEntitlements
+            var active = accountEntitlements.ActiveEntitlements
                 .Select(k => new Entitlement
                 {
                     LookupKey = k,
-                    ExpiresAt = freshness.Subscription?.ExpiresAt,
-                    Store = freshness.Subscription?.Platform,
+                    ExpiresAt = accountEntitlements.Subscription?.ExpiresAt,
+                    Store = accountEntitlements.Subscription?.Platform,
                 })
                 .ToList();
 
@@ -489,13 +489,13 @@ public sealed class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable
 
             try
             {
-                var freshness = await authClient.GetEntitlementsAsync(cachedBas, ct).ConfigureAwait(false);
+                var accountEntitlements = await authClient.GetEntitlementsAsync(cachedBas, ct).ConfigureAwait(false);
                 // Success means the expected key or lanvabex_premium is active. The list then holds
                 // bare lookup keys, without the expiry or store that GetEntitlementsAsync sets.
-                if (freshness.ActiveEntitlements.Contains(expectedLookupKey, StringComparer.Ordinal) ||
-                    freshness.ActiveEntitlements.Contains("lanvabex_premium", StringComparer.Ordinal))
+                if (accountEntitlements.ActiveEntitlements.Contains(expectedLookupKey, StringComparer.Ordinal) ||
+                    accountEntitlements.ActiveEntitlements.Contains("lanvabex_premium", StringComparer.Ordinal))
                 {
-                    Entitlements = freshness.ActiveEntitlements.Select(k => new Entitlement { LookupKey = k }).ToList();
+                    Entitlements = accountEntitlements.ActiveEntitlements.Select(k => new Entitlement { LookupKey = k }).ToList();
                     await entitlementCache.UpdateAsync(Entitlements, dpopSigner.JktThumbprint, ct).ConfigureAwait(false);
                     ActivationState = ActivationState.EntitlementFreshValid;
                     return true;
